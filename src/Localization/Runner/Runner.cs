@@ -208,8 +208,8 @@ namespace Localization.Runner
                     ProcessHandoff(handoffParam);
                     // Translates the XLIFF in place, since a null output means output equals
                     // input, under "<output>/xliff". This is the same folder that
-                    // FormatHandbackConfig reads next. It only works when Handoff used a locale
-                    // that left the XLIFF in exactly that folder.
+                    // FormatHandbackConfig reads next, where Handoff with no locale left the
+                    // XLIFF.
                     ProcessXliff(ProcessXliffType.XliffTranslate, Path.Combine(handoffParam.Output, "xliff"), null);
                     ProcessHandback(new HandbackParam(FormatHandbackConfig(handoffParam.Output),handoffParam.Log));
                     break;

@@ -349,12 +349,13 @@ namespace MarkdownTransformer.Localization
         }
 
         /// <summary>
-        /// The result must match the name FlattenXliff builds by hand with "." + locale.
+        /// The result must match the name FlattenXliff builds by hand with "." + locale. With an
+        /// empty locale the name is the prefix alone.
         /// </summary>
         string FormatLocaleSpecificDirectoryName(string template, string locale)
         {
             _log.LogDebug("concat {0} with {1}", template, locale);
-            return template + "." + locale;
+            return string.IsNullOrEmpty(locale) ? template : template + "." + locale;
         }
     }
 }
