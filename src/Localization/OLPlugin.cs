@@ -19,8 +19,8 @@ namespace Localization
         /// <summary>
         /// Moves every XLIFF into one flat folder under a name made unique by a hash, and returns a
         /// map from the flat name back to the relative path. A file that fails to move is only
-        /// logged and stays out of the map. The whole input tree is then deleted, including any
-        /// file that failed.
+        /// logged and stays out of the map. The whole input tree is then deleted, unless a file
+        /// failed, so that file is kept.
         /// </summary>
         public OLStructureConfig FlattenXliffFolder(string input, string output, string locale)
         {
@@ -28,6 +28,7 @@ namespace Localization
             
             //store the source file <=> target file mapping
             var fileNameMapping = new Dictionary<string,string>();
+            var failed = false;
 
             var inputFolder = new DirectoryInfo(input);
             var fileInfos = DirectoryManager.GetAllFiles(inputFolder, LocalizationConfig.FileExtension.Xliff);
@@ -46,10 +47,14 @@ namespace Localization
                 catch (Exception e)
                 {
                     _log.LogError("[Move file {0} error: {1}]", file.FullName, e.Message);
+                    failed = true;
                 }
                 
             }
-            Directory.Delete(input, true);
+            if (!failed)
+            {
+                Directory.Delete(input, true);
+            }
             return new OLStructureConfig()
             {
                 FileMapping = fileNameMapping

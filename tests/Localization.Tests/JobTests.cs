@@ -193,5 +193,18 @@ namespace Localization.Tests
             Assert.Equal(Tagged(Guide), Result("docs/index.md"));
             Assert.Equal(Tagged(Guide), Result("docs/guide/guide.md"));
         }
+
+        [Fact]
+        public void FlattenKeepsTheXliffTreeWhenAFileCannotMove()
+        {
+            var handoff = Handoff("1.2", "de-de");
+            var flat = handoff.XliffDirectoryPrefix + ".ol.de-de";
+            Write(flat, "index." + Model.Utility.Utility.ComputeHash("index.md") + ".de-de.xliff", "taken");
+
+            var olConfig = new OLPlugin(_log).FlattenXliffFolder(handoff.XliffDirectoryPrefix + ".de-de", flat, "de-de");
+
+            Assert.True(File.Exists(handoff.XliffDirectoryPrefix + ".de-de/index.xliff"));
+            Assert.Equal(new[] { "docs/guide/guide.xliff" }, olConfig.FileMapping.Values);
+        }
     }
 }
