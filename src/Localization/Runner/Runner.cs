@@ -143,8 +143,8 @@ namespace Localization.Runner
         }
         /// <summary>
         /// Needs the XLIFF folder for each locale from Handoff. That folder is deleted by
-        /// FlattenXliffFolder once every file has moved, and any earlier ".ol" output is wiped first. The mapping is saved to
-        /// the cache folder so RebuildXliffFoler can restore the tree.
+        /// FlattenXliffFolder once every file has moved, and any earlier ".ol" output is wiped
+        /// first. The mapping is saved to the cache folder so RebuildXliffFoler can restore the tree.
         /// </summary>
         static void FlattenXliff(HandoffConfig handoff, Log log)
         {
