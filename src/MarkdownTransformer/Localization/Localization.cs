@@ -238,10 +238,10 @@ namespace MarkdownTransformer.Localization
             }
             else if (config is TranslateConfig)
             {
-                var handbackContent = config as TranslateConfig;
-                DirectoryManager.Validate(handbackContent.SourceDirectory, "xliff source directory");
-                DirectoryManager.Validate(handbackContent.TargetDirectory, "xliff target directory");
-                DirectoryManager.Exist(handbackContent.SourceDirectory);
+                var translateContent = config as TranslateConfig;
+                DirectoryManager.Validate(translateContent.SourceDirectory, "xliff source directory");
+                DirectoryManager.Validate(translateContent.TargetDirectory, "xliff target directory");
+                DirectoryManager.Exist(translateContent.SourceDirectory);
             }
             else
             {
