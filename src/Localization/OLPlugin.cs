@@ -100,9 +100,9 @@ namespace Localization
 
         }
 
-        private string ChangeExtension(string filename,string p)
+        private string ChangeExtension(string filename,string extension)
         {
-            return Path.ChangeExtension(filename, p);
+            return Path.ChangeExtension(filename, extension);
         }
     }
 }

@@ -263,9 +263,9 @@ namespace Localization.Runner
             };
         }
 
-        static string ReadParameter(string pro)
+        static string ReadParameter(string prompt)
         {
-            Console.WriteLine(pro);
+            Console.WriteLine(prompt);
             return Console.ReadLine().Trim();
         }
         internal class HandoffParam
